@@ -67,9 +67,9 @@ namespace CameraViewer.Capturing
 
 			// The graph holds its own references to the added filters, so the local ones are
 			// released here.
-			Marshal.ReleaseComObject(deviceFilter);
-			Marshal.ReleaseComObject(sampleGrabber);
-			Marshal.ReleaseComObject(sampleGrabberBase);
+			ReleaseComObject(deviceFilter);
+			ReleaseComObject(sampleGrabber);
+			ReleaseComObject(sampleGrabberBase);
 		}
 
 		public string DevicePath
@@ -229,7 +229,7 @@ namespace CameraViewer.Capturing
 
 		int ISampleGrabberCB.SampleCB(double SampleTime, IMediaSample pSample)
 		{
-			Marshal.ReleaseComObject(pSample);
+			ReleaseComObject(pSample);
 			return 0;
 		}
 
@@ -301,14 +301,26 @@ namespace CameraViewer.Capturing
 		{
 			// The graph is stopped before its interfaces are released.
 			this.mediaControl.StopWhenReady();
-			Marshal.ReleaseComObject(this.mediaControl);
+			ReleaseComObject(this.mediaControl);
 			this.mediaControl = null;
-			Marshal.ReleaseComObject(this.mediaEventEx);
+			ReleaseComObject(this.mediaEventEx);
 			this.mediaEventEx = null;
-			Marshal.ReleaseComObject(this.graphBuilder);
+			ReleaseComObject(this.graphBuilder);
 			this.graphBuilder = null;
-			Marshal.ReleaseComObject(this.captureGraphBuilder);
+			ReleaseComObject(this.captureGraphBuilder);
 			this.captureGraphBuilder = null;
+		}
+
+		/// <summary>
+		/// Only COM objects are released. Managed ones, such as those of a DirectShow stand-in, are
+		/// left to the garbage collector.
+		/// </summary>
+		private static void ReleaseComObject(object o)
+		{
+			if (Marshal.IsComObject(o))
+			{
+				Marshal.ReleaseComObject(o);
+			}
 		}
 	}
 }
