@@ -299,6 +299,12 @@ namespace CameraViewer.Capturing
 
 		private void DisposeUnmanaged()
 		{
+			// A constructor that threw before the graph was built leaves nothing to release.
+			if (this.mediaControl == null)
+			{
+				return;
+			}
+
 			// The graph is stopped before its interfaces are released.
 			this.mediaControl.StopWhenReady();
 			ReleaseComObject(this.mediaControl);
