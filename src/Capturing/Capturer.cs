@@ -269,15 +269,36 @@ namespace CameraViewer.Capturing
 
 			int frameCount = this.CurrentSettings.FrameAverageCount;
 			var result = new Bitmap(this.capture.Width, this.capture.Height, PixelFormat.Format24bppRgb);
+			var next = new Bitmap(this.capture.Width, this.capture.Height, PixelFormat.Format24bppRgb);
+			var mean = new Bitmap(this.capture.Width, this.capture.Height, PixelFormat.Format24bppRgb);
 
-			// Spins until the grabber callback delivers a frame newer than the last copy,
-			// including copies made for the preview.
-			do
+			for (int i = 0; i < frameCount; ++i)
 			{
-			}
-			while (!this.capture.FrameChanged);
-			this.capture.CopyFrameTo(result);
+				// Spins until the grabber callback delivers a frame newer than the last copy,
+				// including copies made for the preview.
+				do
+				{
+				}
+				while (!this.capture.FrameChanged);
 
+				if (i == 0)
+				{
+					this.capture.CopyFrameTo(result);
+				}
+				else
+				{
+					// The running mean: frame i weighs 1 / (i + 1). Blend's destination must be
+					// neither source, so the mean and the spare bitmap swap after each blend.
+					this.capture.CopyFrameTo(next);
+					ImageUtilities.Blend(result, next, mean, i / (i + 1f));
+					Bitmap blended = mean;
+					mean = result;
+					result = blended;
+				}
+			}
+
+			next.Dispose();
+			mean.Dispose();
 			this.AlignImage(result);
 
 			return result;
