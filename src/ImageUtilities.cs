@@ -188,14 +188,14 @@ namespace CameraViewer {
 				throw new ArgumentException("All bitmaps must have the same dimensions");
 			if (src1.Height != src2.Height || src1.Height != dst.Height)
 				throw new ArgumentException("All bitmaps must have the same dimensions");
-			// This counts only packed pixel bytes and ignores row padding in the stride, so the
-			// loop walks the buffer as one flat run.
-			int bytes = src1.Width * src1.Height * 3; // bytes = width * height * bytes per pixel
 			// All three are locked as 24bpp, so sources in other formats are converted while
 			// locked.
 			BitmapData data1 = src1.LockBits(new Rectangle(new Point(0, 0), src1.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 			BitmapData data2 = src2.LockBits(new Rectangle(new Point(0, 0), src2.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 			BitmapData data3 = dst.LockBits(new Rectangle(new Point(0, 0), dst.Size), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+			// Same size and format give all three the same stride, so the loop walks the buffers,
+			// row padding included, as one flat run.
+			int bytes = data1.Stride * src1.Height; // bytes = stride * height
 			byte* ptr1 = (byte*)data1.Scan0.ToPointer();
 			byte* ptr2 = (byte*)data2.Scan0.ToPointer();
 			byte* pdst = (byte*)data3.Scan0.ToPointer();
