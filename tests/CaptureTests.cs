@@ -8,7 +8,6 @@ namespace CameraViewer.Tests
 	using CameraViewer.Capturing;
 	using Xunit;
 
-	[Collection("Process")]
 	public class CaptureTests
 	{
 		/// <summary>

@@ -1,3 +1,6 @@
+// DIRECTSHOW_DEVICES and WinForms are process-wide, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CameraViewer.Tests
 {
 	using System;
@@ -8,15 +11,6 @@ namespace CameraViewer.Tests
 	using CameraViewer.Capturing;
 	using Xunit;
 
-	/// <summary>
-	/// DIRECTSHOW_DEVICES and WinForms are process-wide, so the tests run one at a time.
-	/// </summary>
-	[CollectionDefinition("Process", DisableParallelization = true)]
-	public class ProcessCollection
-	{
-	}
-
-	[Collection("Process")]
 	public class ViewerTests
 	{
 		private static readonly Color Green = Color.FromArgb(0, 255, 0);
