@@ -14,7 +14,6 @@ namespace CameraViewer
 		public PreviewBox()
 		{
 			this.DoubleBuffered = true;
-			this.ResizeRedraw = true;
 		}
 
 		public Bitmap PreviewImage

@@ -222,12 +222,12 @@ namespace DirectShowLib
 			this.Height = height;
 		}
 
-		public int Width { get; private set; }
+		public int Width { get; }
 
 		/// <summary>
 		/// Negative for a top-down camera, as in a VideoInfoHeader.
 		/// </summary>
-		public int Height { get; private set; }
+		public int Height { get; }
 
 		/// <summary>
 		/// Gives the frame as RGB24 rows padded to 4 bytes, bottom-up for a positive height.
