@@ -178,25 +178,18 @@ namespace DirectShowLib
 
 			foreach (string entry in list.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
 			{
-				string name = entry;
-				int width = 640;
-				int height = 480;
 				int colon = entry.LastIndexOf(':');
-				if (colon >= 0)
+				string[] size = entry.Substring(colon + 1).Split('x');
+				int width;
+				int height;
+				if (colon >= 0 && size.Length == 2 && int.TryParse(size[0], out width) && int.TryParse(size[1], out height))
 				{
-					string[] size = entry.Substring(colon + 1).Split('x');
-					if (size.Length == 2 && int.TryParse(size[0], out width) && int.TryParse(size[1], out height))
-					{
-						name = entry.Substring(0, colon);
-					}
-					else
-					{
-						width = 640;
-						height = 480;
-					}
+					devices.Add(new DsDevice(entry.Substring(0, colon), width, height));
 				}
-
-				devices.Add(new DsDevice(name, width, height));
+				else
+				{
+					devices.Add(new DsDevice(entry, 640, 480));
+				}
 			}
 
 			return devices.ToArray();
@@ -214,12 +207,18 @@ namespace DirectShowLib
 	internal class CameraFilter : IBaseFilter
 	{
 		private readonly string name;
+		private readonly Bitmap picture;
+		private readonly Font font;
+		private readonly byte[] data;
 
 		public CameraFilter(string name, int width, int height)
 		{
 			this.name = name;
 			this.Width = width;
 			this.Height = height;
+			this.picture = new Bitmap(width, Math.Abs(height), PixelFormat.Format24bppRgb);
+			this.font = new Font(FontFamily.GenericSansSerif, Math.Max(Math.Abs(height) / 8, 1) / 2f, GraphicsUnit.Pixel);
+			this.data = new byte[((width * 3 + 3) & ~3) * Math.Abs(height)];
 		}
 
 		public int Width { get; }
@@ -230,40 +229,35 @@ namespace DirectShowLib
 		public int Height { get; }
 
 		/// <summary>
-		/// Gives the frame as RGB24 rows padded to 4 bytes, bottom-up for a positive height.
+		/// Gives the frame as RGB24 rows padded to 4 bytes, bottom-up for a positive height. The
+		/// buffer is reused: it holds the frame until the next call.
 		/// </summary>
 		public byte[] Render(long frameNumber)
 		{
-			int height = Math.Abs(this.Height);
-			int stride = (this.Width * 3 + 3) & ~3;
-			var data = new byte[stride * height];
-			using (var bitmap = new Bitmap(this.Width, height, PixelFormat.Format24bppRgb))
+			int height = this.picture.Height;
+			int stride = this.data.Length / height;
+			int band = Math.Max(height / 8, 1);
+			using (Graphics g = Graphics.FromImage(this.picture))
 			{
-				int band = Math.Max(height / 8, 1);
-				using (Graphics g = Graphics.FromImage(bitmap))
-				using (var font = new Font(FontFamily.GenericSansSerif, band / 2f, GraphicsUnit.Pixel))
-				{
-					g.Clear(Color.FromArgb(40, 40, 40));
-					g.FillRectangle(Brushes.Red, 0, 0, this.Width, band);
-					g.FillRectangle(Brushes.Lime, 0, 0, this.Width / 4, band);
-					g.FillRectangle(Brushes.Black, 0, height - band, this.Width, band);
-					long squares = Math.Max(this.Width / band, 1);
-					g.FillRectangle(Brushes.White, (int)(frameNumber % squares) * band, height - band, band, band);
-					g.DrawString(this.name, font, Brushes.White, band / 2f, height / 2f - band / 2f);
-				}
-
-				BitmapData bits = bitmap.LockBits(
-					new Rectangle(0, 0, this.Width, height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-				for (int y = 0; y < height; ++y)
-				{
-					int row = this.Height > 0 ? height - 1 - y : y;
-					Marshal.Copy(new IntPtr(bits.Scan0.ToInt64() + (long)row * bits.Stride), data, y * stride, this.Width * 3);
-				}
-
-				bitmap.UnlockBits(bits);
+				g.Clear(Color.FromArgb(40, 40, 40));
+				g.FillRectangle(Brushes.Red, 0, 0, this.Width, band);
+				g.FillRectangle(Brushes.Lime, 0, 0, this.Width / 4, band);
+				g.FillRectangle(Brushes.Black, 0, height - band, this.Width, band);
+				long squares = Math.Max(this.Width / band, 1);
+				g.FillRectangle(Brushes.White, (int)(frameNumber % squares) * band, height - band, band, band);
+				g.DrawString(this.name, this.font, Brushes.White, band / 2f, height / 2f - band / 2f);
 			}
 
-			return data;
+			BitmapData bits = this.picture.LockBits(
+				new Rectangle(0, 0, this.Width, height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+			for (int y = 0; y < height; ++y)
+			{
+				int row = this.Height > 0 ? height - 1 - y : y;
+				Marshal.Copy(new IntPtr(bits.Scan0.ToInt64() + (long)row * bits.Stride), this.data, y * stride, this.Width * 3);
+			}
+
+			this.picture.UnlockBits(bits);
+			return this.data;
 		}
 	}
 
