@@ -77,8 +77,8 @@ namespace CameraViewer.Tests
 			var capturer = new DeviceChangeCapturer("A:64x48");
 			Bitmap still = capturer.Capture();
 			Assert.Equal(new Size(64, 48), still.Size);
-			ViewerTests.AssertColor(Color.FromArgb(0, 255, 0), still.GetPixel(2, 2));
-			ViewerTests.AssertColor(Color.FromArgb(255, 0, 0), still.GetPixel(61, 2));
+			ViewerTests.AssertColor(ViewerTests.Green, still.GetPixel(2, 2));
+			ViewerTests.AssertColor(ViewerTests.Red, still.GetPixel(61, 2));
 
 			// A count below 1 is kept as 1: one frame, with its square white.
 			capturer.CurrentSettings.FrameAverageCount = 0;
@@ -102,8 +102,8 @@ namespace CameraViewer.Tests
 			capturer.CurrentSettings.Alignment = alignment;
 			int x = right == 1 ? 61 : 2;
 			int y = bottom == 1 ? 45 : 2;
-			ViewerTests.AssertColor(Color.FromArgb(0, 255, 0), capturer.Capture().GetPixel(x, y));
-			ViewerTests.AssertColor(Color.FromArgb(0, 255, 0), capturer.GetPreviewImage().GetPixel(x, y));
+			ViewerTests.AssertColor(ViewerTests.Green, capturer.Capture().GetPixel(x, y));
+			ViewerTests.AssertColor(ViewerTests.Green, capturer.GetPreviewImage().GetPixel(x, y));
 			capturer.Suspend();
 		}
 
@@ -118,7 +118,7 @@ namespace CameraViewer.Tests
 			Assert.Equal(1, capturer.SelectedDevice);
 			Assert.Equal(Alignment.UpsideDown, capturer.CurrentSettings.Alignment);
 			Assert.Equal(3, capturer.CurrentSettings.FrameAverageCount);
-			ViewerTests.AssertColor(Color.FromArgb(0, 255, 0), capturer.GetPreviewImage().GetPixel(61, 45));
+			ViewerTests.AssertColor(ViewerTests.Green, capturer.GetPreviewImage().GetPixel(61, 45));
 			Assert.Equal(Alignment.Normal, capturer.DeviceSettings[0].Alignment);
 			Assert.Equal(1, capturer.DeviceSettings[0].FrameAverageCount);
 			capturer.Suspend();
@@ -140,26 +140,6 @@ namespace CameraViewer.Tests
 			still.Start();
 			Assert.True(still.Join(5000), "a still arrives after Resume");
 			capturer.Suspend();
-		}
-
-		[Fact]
-		public void NoCamera_PreviewShowsTheNotice()
-		{
-			Environment.SetEnvironmentVariable("DIRECTSHOW_DEVICES", null);
-			using (var form = new ViewerForm())
-			{
-				new PreviewPresenter(form).Update();
-				var shot = new Bitmap(form.PreviewBox.Width, form.PreviewBox.Height);
-				form.PreviewBox.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
-				ViewerTests.AssertColor(Color.Black, ViewerTests.Pixel(shot, 0.1, 0.1));
-				bool text = false;
-				for (int x = 0; x < shot.Width; ++x)
-				{
-					text |= shot.GetPixel(x, shot.Height / 2).GetBrightness() > 0.9;
-				}
-
-				Assert.True(text, "the notice's white text crosses the middle row");
-			}
 		}
 
 		[Fact]

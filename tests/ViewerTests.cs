@@ -13,8 +13,8 @@ namespace CameraViewer.Tests
 
 	public class ViewerTests
 	{
-		private static readonly Color Green = Color.FromArgb(0, 255, 0);
-		private static readonly Color Red = Color.FromArgb(255, 0, 0);
+		internal static readonly Color Green = Color.FromArgb(0, 255, 0);
+		internal static readonly Color Red = Color.FromArgb(255, 0, 0);
 
 		/// <summary>
 		/// Joins the form and the presenter as Program does, with the given stand-in cameras.
@@ -123,6 +123,24 @@ namespace CameraViewer.Tests
 				Bitmap shot = Preview(form, presenter);
 				AssertColor(form.PreviewBox.BackColor, Pixel(shot, 0.05, 0.05));
 				AssertColor(Green, Pixel(shot, 0.05, TopBand(shot, 128.0 / 48)));
+			}
+		}
+
+		[Fact]
+		public void NoCamera_PreviewShowsTheNotice()
+		{
+			PreviewPresenter presenter;
+			using (ViewerForm form = StartViewer(null, out presenter))
+			{
+				Bitmap shot = Preview(form, presenter);
+				AssertColor(Color.Black, Pixel(shot, 0.1, 0.1));
+				bool text = false;
+				for (int x = 0; x < shot.Width; ++x)
+				{
+					text |= shot.GetPixel(x, shot.Height / 2).GetBrightness() > 0.9;
+				}
+
+				Assert.True(text, "the notice's white text crosses the middle row");
 			}
 		}
 	}
