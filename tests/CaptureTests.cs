@@ -58,6 +58,12 @@ namespace CameraViewer.Tests
 			Assert.True(capturer.Ready);
 			Assert.Equal(0, capturer.SelectedDevice);
 			Assert.Equal(64, capturer.GetPreviewImage().Width);
+
+			// A camera whose graph fails to open (the stand-in can't draw 0x0) leaves later changes
+			// handled.
+			capturer.DeviceChange("Broken:0x0");
+			capturer.DeviceChange("A:32x24");
+			Assert.Equal(32, capturer.GetPreviewImage().Width);
 			capturer.Suspend();
 		}
 

@@ -48,7 +48,7 @@ namespace CameraViewer.Capturing
 		protected override void WndProc(ref Message m)
 		{
 			// The form handles the message first. Errors while the devices are listed again are
-			// dropped, so the message loop keeps running.
+			// dropped, so the message loop keeps running, and the next device change tries again.
 			base.WndProc(ref m);
 			if (m.Msg == WM_DEVICECHANGE)
 			{
@@ -58,6 +58,7 @@ namespace CameraViewer.Capturing
 				}
 				catch (Exception)
 				{
+					this.isInDeviceChange = false;
 				}
 			}
 		}
