@@ -141,6 +141,12 @@ namespace CameraViewer.Tests
 			int[] after = Enumerable.Range(0, 64).Select(x => capturer.GetPreviewImage().GetPixel(x, 45).ToArgb()).ToArray();
 			Assert.Equal(before, after);
 
+			Bitmap none = new Bitmap(1, 1);
+			var waiting = new Thread(() => none = capturer.Capture()) { IsBackground = true };
+			waiting.Start();
+			Assert.True(waiting.Join(10000), "a still asked for while suspended gives up");
+			Assert.Null(none);
+
 			capturer.Resume();
 			var still = new Thread(() => capturer.Capture()) { IsBackground = true };
 			still.Start();

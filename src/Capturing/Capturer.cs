@@ -13,6 +13,7 @@ namespace CameraViewer.Capturing
 	public class Capturer : NativeWindow
 	{
 		private const int WM_DEVICECHANGE = 0x219;
+		private static readonly TimeSpan FrameTimeout = TimeSpan.FromSeconds(5);
 
 		private Capture capture;
 		private bool isInDeviceChange;
@@ -276,9 +277,18 @@ namespace CameraViewer.Capturing
 			for (int i = 0; i < frameCount; ++i)
 			{
 				// Spins until the grabber callback delivers a frame newer than the last copy,
-				// including copies made for the preview.
+				// including copies made for the preview. With no frame within FrameTimeout, as while
+				// suspended, there is no still.
+				DateTime deadline = DateTime.UtcNow + FrameTimeout;
 				do
 				{
+					if (DateTime.UtcNow > deadline)
+					{
+						result.Dispose();
+						next.Dispose();
+						mean.Dispose();
+						return null;
+					}
 				}
 				while (!this.capture.FrameChanged);
 
