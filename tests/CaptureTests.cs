@@ -80,11 +80,12 @@ namespace CameraViewer.Tests
 		[Fact]
 		public void Still_IsTheCamerasSizeUprightAndAveragedOverFrameAverageCount()
 		{
-			var capturer = new DeviceChangeCapturer("A:64x48");
+			// 162 pixels of 3 bytes make rows padded to 488 bytes.
+			var capturer = new DeviceChangeCapturer("A:162x48");
 			Bitmap still = capturer.Capture();
-			Assert.Equal(new Size(64, 48), still.Size);
+			Assert.Equal(new Size(162, 48), still.Size);
 			ViewerTests.AssertColor(ViewerTests.Green, still.GetPixel(2, 2));
-			ViewerTests.AssertColor(ViewerTests.Red, still.GetPixel(61, 2));
+			ViewerTests.AssertColor(ViewerTests.Red, still.GetPixel(159, 2));
 
 			// A count below 1 is kept as 1: one frame, with its square white.
 			capturer.CurrentSettings.FrameAverageCount = 0;

@@ -199,7 +199,8 @@ namespace CameraViewer.Capturing
 			// it.
 			lock (this.buffer)
 			{
-				int totalLength = this.buffer.Width * this.buffer.Height * 3;
+				// 24-bit rows are padded to a multiple of 4 bytes, and the padding is copied too.
+				int totalLength = ((this.buffer.Width * 3 + 3) & ~3) * this.buffer.Height;
 				BitmapData srcData = this.buffer.LockBits(
 					new Rectangle(0, 0, this.buffer.Width, this.buffer.Height),
 					ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
@@ -247,7 +248,8 @@ namespace CameraViewer.Capturing
 				}
 				else
 				{
-					int stride = this.width * 3;
+					// The sample's rows are padded to 4 bytes as the bitmap's are.
+					int stride = bitsData.Stride;
 					// Starts at the last source row, for example row 479 when the height is 480,
 					// and walks upward while the destination walks down.
 					System.IntPtr src = new System.IntPtr(pBuffer.ToInt64() + (long)(this.height - 1) * stride);
