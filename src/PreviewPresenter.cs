@@ -41,7 +41,7 @@ namespace CameraViewer {
 
 		/// <summary>
 		/// Each call builds a new bitmap for the preview box, either a camera frame or a centered
-		/// notice on black.
+		/// notice on black. A box without area keeps its picture.
 		/// </summary>
 		public void Update() {
 			Bitmap img;
@@ -50,7 +50,12 @@ namespace CameraViewer {
 				view.PreviewBox.PreviewImage = img;
 			} else {
 				Size sz = view.PreviewBox.ClientSize;
-				// A zero-sized client area makes the Bitmap constructor throw.
+				// A client area without width or height (Mono reports it below zero under a border),
+				// as in a window shrunk to its title, has nothing to show, and the Bitmap constructor
+				// would throw.
+				if (sz.Width <= 0 || sz.Height <= 0) {
+					return;
+				}
 				Bitmap noCam = new Bitmap(sz.Width, view.PreviewBox.ClientSize.Height);
 				Graphics g = Graphics.FromImage(noCam);
 				try {

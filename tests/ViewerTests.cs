@@ -141,6 +141,10 @@ namespace CameraViewer.Tests
 				}
 
 				Assert.True(text, "the notice's white text crosses the middle row");
+
+				// A window shrunk to its title leaves the box without area.
+				form.PreviewBox.Height = 0;
+				presenter.Update();
 			}
 		}
 	}
