@@ -38,6 +38,8 @@ namespace CameraViewer {
 				graphics.DrawLine(shadPen, rect.Left, rect.Top, rect.Right, rect.Top);
 				graphics.DrawLine(shadPen, rect.Left, rect.Top, rect.Left, rect.Bottom);
 			}
+			highPen.Dispose();
+			shadPen.Dispose();
 		}
 		#endregion
 
@@ -227,6 +229,7 @@ namespace CameraViewer {
 			RectangleF baseRect = new RectangleF(rect.X, rect.Y, rect.Width, rect.Height);
 			GraphicsPath gp = ImageUtilities.GetRoundedRect(baseRect, radius);
 			graphics.DrawPath(pen, gp);
+			gp.Dispose();
 		}
 		/// <summary>
 		/// Fills a rectangle with rounded corners.
@@ -239,6 +242,7 @@ namespace CameraViewer {
 			RectangleF baseRect = new RectangleF(rect.X, rect.Y, rect.Width, rect.Height);
 			GraphicsPath gp = ImageUtilities.GetRoundedRect(baseRect, radius);
 			graphics.FillPath(brush, gp);
+			gp.Dispose();
 		}
 		/// <summary>
 		/// Gets a rectangle with rounded corners.

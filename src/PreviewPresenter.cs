@@ -65,6 +65,8 @@ namespace CameraViewer {
 					SizeF fontSize = g.MeasureString(NoCameraString, font);
 					PointF topLeft = new PointF(noCam.Width/2 - fontSize.Width/2, noCam.Height/2 - fontSize.Height/2);
 					g.DrawString(NoCameraString, font, brush, topLeft);
+					font.Dispose();
+					brush.Dispose();
 				} finally {
 					if (g != null) {
 						g.Dispose();

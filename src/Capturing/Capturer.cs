@@ -330,6 +330,11 @@ namespace CameraViewer.Capturing
 				|| this.frame.Width != this.capture.Width
 				|| this.frame.Height != this.capture.Height)
 			{
+				if (this.frame != null)
+				{
+					this.frame.Dispose();
+				}
+
 				this.frame = new Bitmap(this.capture.Width, this.capture.Height, PixelFormat.Format24bppRgb);
 			}
 
