@@ -8,6 +8,7 @@ namespace CameraViewer {
 		private const string NoCameraString = "No Camera Detected";
 		private ViewerForm view;
 		private Capturer capturer;
+		private Bitmap noCamera;
 
 		public PreviewPresenter(ViewerForm view) {
 			this.view = view;
@@ -73,6 +74,11 @@ namespace CameraViewer {
 					}
 				}
 				view.PreviewBox.PreviewImage = noCam;
+				// The notice shown before is painted no more.
+				if (noCamera != null) {
+					noCamera.Dispose();
+				}
+				noCamera = noCam;
 			}
 		}
 	}
