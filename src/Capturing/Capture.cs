@@ -199,11 +199,11 @@ namespace CameraViewer.Capturing
 			// it.
 			lock (this.buffer)
 			{
-				// 24-bit rows are padded to a multiple of 4 bytes, and the padding is copied too.
-				int totalLength = ((this.buffer.Width * 3 + 3) & ~3) * this.buffer.Height;
 				BitmapData srcData = this.buffer.LockBits(
 					new Rectangle(0, 0, this.buffer.Width, this.buffer.Height),
 					ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+				// Rows are padded to the stride, and the padding is copied too.
+				int totalLength = srcData.Stride * this.buffer.Height;
 				BitmapData dstData = dst.LockBits(
 					new Rectangle(0, 0, dst.Width, dst.Height),
 					ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
