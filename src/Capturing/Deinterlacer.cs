@@ -17,10 +17,7 @@ namespace CameraViewer.Capturing
 
 			int stride = data.Stride;
 			int height = image.Height;
-			int width = image.Width * 3;
-
-			IntPtr start = data.Scan0;
-			void* scan0 = start.ToPointer();
+			int rowLength = image.Width * 3;
 
 			// Copies each even row over the odd row below it, so only one field remains. With an
 			// odd height the last row stays as it is.
@@ -28,7 +25,7 @@ namespace CameraViewer.Capturing
 			{
 				byte* src = (byte*)data.Scan0.ToPointer() + i * stride;
 				byte* dst = (byte*)data.Scan0.ToPointer() + (i + 1) * stride;
-				for (int j = 0; j < width; j++)
+				for (int j = 0; j < rowLength; j++)
 				{
 					*dst++ = *src++;
 				}
