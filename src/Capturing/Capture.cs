@@ -96,12 +96,10 @@ namespace CameraViewer.Capturing
 				throw new ArgumentException("No device found with the given path");
 			}
 
-			IBaseFilter filter;
 			Guid iid = typeof(IBaseFilter).GUID;
-			theDevice.Mon.BindToObject(null, null, ref iid, out object sgO);
-			filter = (IBaseFilter)sgO;
+			theDevice.Mon.BindToObject(null, null, ref iid, out object filter);
 
-			return filter;
+			return (IBaseFilter)filter;
 		}
 
 		private ISampleGrabber CreateSampleGrabber()
@@ -252,13 +250,13 @@ namespace CameraViewer.Capturing
 					int stride = bitsData.Stride;
 					// Starts at the last source row, for example row 479 when the height is 480,
 					// and walks upward while the destination walks down.
-					System.IntPtr src = new System.IntPtr(pBuffer.ToInt64() + (long)(this.height - 1) * stride);
-					System.IntPtr dst = bitsData.Scan0;
+					IntPtr src = new IntPtr(pBuffer.ToInt64() + (long)(this.height - 1) * stride);
+					IntPtr dst = bitsData.Scan0;
 					for (int i = 0; i < this.height; ++i)
 					{
 						MemUtils.Copy(src, dst, stride);
-						src = new System.IntPtr(src.ToInt64() - stride);
-						dst = new System.IntPtr(dst.ToInt64() + stride);
+						src = new IntPtr(src.ToInt64() - stride);
+						dst = new IntPtr(dst.ToInt64() + stride);
 					}
 				}
 
