@@ -45,10 +45,8 @@ namespace CameraViewer {
 		/// notice on black. A box without area keeps its picture.
 		/// </summary>
 		public void Update() {
-			Bitmap img;
 			if (capturer.Ready) {
-				img = capturer.GetPreviewImage();
-				view.PreviewBox.PreviewImage = img;
+				view.PreviewBox.PreviewImage = capturer.GetPreviewImage();
 			} else {
 				Size sz = view.PreviewBox.ClientSize;
 				// A client area without width or height (Mono reports it below zero under a border),
@@ -57,7 +55,7 @@ namespace CameraViewer {
 				if (sz.Width <= 0 || sz.Height <= 0) {
 					return;
 				}
-				Bitmap noCam = new Bitmap(sz.Width, view.PreviewBox.ClientSize.Height);
+				Bitmap noCam = new Bitmap(sz.Width, sz.Height);
 				Graphics g = Graphics.FromImage(noCam);
 				try {
 					g.Clear(Color.Black);
