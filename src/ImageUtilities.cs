@@ -55,9 +55,9 @@ namespace CameraViewer {
 				throw new ArgumentException("Quality must be in the range 0 - 100");
 			}
 			// setup paraeters
-			EncoderParameter qualityp = new EncoderParameter(Encoder.Quality, quality);
+			EncoderParameter qualityParameter = new EncoderParameter(Encoder.Quality, quality);
 			EncoderParameters eps = new EncoderParameters(1);
-			eps.Param[0] = qualityp;
+			eps.Param[0] = qualityParameter;
 			// get manager
 			ImageCodecInfo info = FindCodecInfo("image/jpeg");
 			// save using arguments
@@ -107,8 +107,8 @@ namespace CameraViewer {
 		public static Rectangle ZoomToRect(Size size, Rectangle rect) {
 			// A zero height in either size gives an infinite or NaN aspect, so callers should pass
 			// non-empty sizes.
-			float imageAspect = (float)size.Width / (float)size.Height;
-			float outputAspect = (float)rect.Width / (float)rect.Height;
+			float imageAspect = (float)size.Width / size.Height;
+			float outputAspect = (float)rect.Width / rect.Height;
 			Rectangle ret = new Rectangle();
 			// Example: a 200x100 image into a 100x100 rect gives aspects 2 and 1, so width stays
 			// 100, height becomes 100 * 0.5 = 50 and Y is offset by 25 to center it.
@@ -206,8 +206,7 @@ namespace CameraViewer {
 				byte value2 = *ptr2;
 				// Example: values 200 and 100 with factor 0.25 give 200 * 0.25 + 100 * 0.75 = 125;
 				// the cast truncates fractions.
-				byte set = (byte)(value1 * factor + value2 * inv);
-				*pdst = set;
+				*pdst = (byte)(value1 * factor + value2 * inv);
 				++ptr1;
 				++ptr2;
 				++pdst;
@@ -260,10 +259,10 @@ namespace CameraViewer {
 				return roundedRect;
 			}
 			float diameter = radius * 2.0F;
-			SizeF sizeF = new SizeF(diameter, diameter);
+			SizeF arcSize = new SizeF(diameter, diameter);
 			// The arc box starts at the top-left corner and is moved to each corner in turn; the
 			// arcs go clockwise so the path joins them with straight edges.
-			RectangleF arc = new RectangleF(baseRect.Location, sizeF);
+			RectangleF arc = new RectangleF(baseRect.Location, arcSize);
 			GraphicsPath path = new GraphicsPath();
 			// top left arc  
 			path.AddArc(arc, 180, 90);
