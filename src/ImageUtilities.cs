@@ -47,14 +47,14 @@ namespace CameraViewer {
 		/// Saves the specified image to the specified stream using a jpeg compression.
 		/// </summary>
 		/// <param name="src">The image to compress.</param>
-		/// <param name="dst">A stream to stream to which the bitmap will be saved.</param>
+		/// <param name="dst">A stream to which the bitmap will be saved.</param>
 		/// <param name="quality">The quality level to use.</param>
 		public static void Compress(Bitmap src, Stream dst, long quality) {
 			// Bounds are inclusive: 0 and 100 are both accepted.
 			if (quality < 0 || quality > 100) {
 				throw new ArgumentException("Quality must be in the range 0 - 100");
 			}
-			// setup paraeters
+			// set up parameters
 			EncoderParameter qualityParameter = new EncoderParameter(Encoder.Quality, quality);
 			EncoderParameters eps = new EncoderParameters(1);
 			eps.Param[0] = qualityParameter;
@@ -64,7 +64,7 @@ namespace CameraViewer {
 			src.Save(dst, info, eps);
 		}
 		/// <summary>
-		/// Find the image managert for the specified mime type.
+		/// Find the image manager for the specified mime type.
 		/// </summary>
 		/// <param name="mimeType">The mime type.</param>
 		/// <returns>The codec info.</returns>
@@ -176,7 +176,7 @@ namespace CameraViewer {
 		}
 
 		/// <summary>
-		/// Averages two bitmaps my merging their color channels.
+		/// Averages two bitmaps by merging their color channels.
 		/// </summary>
 		/// <param name="src1">The source image 1.</param>
 		/// <param name="src2">The source image 2.</param>
