@@ -1,6 +1,5 @@
 namespace CameraViewer.Capturing
 {
-	using System;
 	using System.Drawing;
 	using System.Drawing.Imaging;
 
